@@ -28,7 +28,7 @@ internal static class AppSettings
             // Only scalar values are allowed. Numbers and booleans keep their raw JSON text, so
             // true becomes "true" and 24000 becomes "24000"; null becomes "null".
             if(item.Value.ValueKind is JsonValueKind.Object or JsonValueKind.Array)throw new InvalidOperationException($"Cấu hình {item.Name} phải là giá trị đơn.");
-            settings[item.Name]=item.Value.ValueKind==JsonValueKind.String?item.Value.GetString()??"":item.Value.ToString();
+            settings[item.Name]=item.Value.ValueKind==JsonValueKind.String?item.Value.GetString()??"":item.Value.GetRawText();
         }
     }
 
