@@ -37,11 +37,7 @@ namespace Microsoft.CognitiveServices.Speech
         private const int MillisecondsPerCharacter = 60;
         private readonly CancellationTokenSource stop = new();
 
-        public SpeechSynthesizer(SpeechConfig config, AudioConfig audioConfig)
-        {
-            ArgumentNullException.ThrowIfNull(config);
-            ArgumentNullException.ThrowIfNull(audioConfig);
-        }
+        public SpeechSynthesizer(SpeechConfig config, AudioConfig audioConfig) { }
 
         public async Task<SpeechSynthesisResult> SpeakTextAsync(string text)
         {
