@@ -65,13 +65,15 @@ public partial class MainWindow
             core.Settings.AreDevToolsEnabled = false;
             core.SetVirtualHostNameToFolderMapping(
                 "fonts.solrazo.local", FontDirectory, CoreWebView2HostResourceAccessKind.Allow);
-            // Only the two packaged pages may load. A change only to the fragment keeps the
-            // session; any other navigation starts a new page version and drops the provider,
-            // pending requests and speech.
+            // Only the two packaged pages may load. A change only to the fragment of the current
+            // page keeps the session; any other navigation, a reload included, starts a new page
+            // version and drops the provider, pending requests and speech.
             core.NavigationStarting += (_, args) =>
             {
                 if (!IsLocalPage(args.Uri)) { args.Cancel = true; return; }
-                if (new Uri(args.Uri).Fragment.Length > 0) return;
+                var target = new Uri(args.Uri);
+                if (target.Fragment.Length > 0 && args.NavigationKind != CoreWebView2NavigationKind.Reload &&
+                    target.GetLeftPart(UriPartial.Query) == new Uri(core.Source).GetLeftPart(UriPartial.Query)) return;
                 pageVersion++;
                 sessionProvider = null;
                 CancelRequests();
