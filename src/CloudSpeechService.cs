@@ -105,7 +105,7 @@ internal sealed class CloudSpeechService:IAsyncDisposable
                 var player=new WasapiOut(geminiDevice,AudioClientShareMode.Shared,true,120);
                 // On failure the player, device and buffer are all released so the next chunk
                 // retries from scratch.
-                try{geminiBuffer=new(null);player.Init(geminiBuffer);geminiBuffer.AddSamples(bytes);player.Play();geminiPlayer=player;return;}catch{player.Dispose();geminiDevice.Dispose();geminiDevice=null;geminiBuffer=null;throw;}
+                try{geminiBuffer=new();player.Init(geminiBuffer);geminiBuffer.AddSamples(bytes);player.Play();geminiPlayer=player;return;}catch{player.Dispose();geminiDevice.Dispose();geminiDevice=null;geminiBuffer=null;throw;}
             }
             geminiBuffer!.AddSamples(bytes);
         }

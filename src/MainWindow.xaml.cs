@@ -22,7 +22,7 @@ public partial class MainWindow
 
     public MainWindow()
     {
-        cloud = new CloudSpeechService(null);
+        cloud = new CloudSpeechService();
         cloud.SynthesisFailed += message => Dispatcher.BeginInvoke(() => Post(new { type = "hostError", message }));
         InitializeComponent();
         Topmost = false;
